@@ -100,11 +100,10 @@ namespace StartupLoaderHelper
                                         // (on some machines, when the variable returns only the name, not the path)
                                         failed = false;
                                         // The suffixes build on each other. If MENUNAME gives
-                                        // "acad.", this attempt uses "acad.cui" and the next one
+                                        // "acad", this attempt uses "acad.cui" and the next one
                                         // uses "acad.cuix", because "x" is appended to the already
-                                        // extended value. A value that lacks the trailing dot does
-                                        // not produce a valid extension this way.
-                                        acadCUIpath = acadCUIpath + "cui";
+                                        // extended value.
+                                        acadCUIpath = acadCUIpath + ".cui";
                                         parameters[0] = acadCUIpath;
                                         try {
                                             objCS = ctor.Invoke(parameters);
@@ -259,7 +258,7 @@ namespace StartupLoaderHelper
                                         // Next: to try appending "cui" to the value it gave
                                         // (on some machines, when the variable returns only the name, not the path)
                                         failed = false;
-                                        acadCUIpath = acadCUIpath + "cui";
+                                        acadCUIpath = acadCUIpath + ".cui";
                                         parameters[0] = acadCUIpath;
                                         try {
                                             objCS = ctor.Invoke(parameters);
@@ -400,7 +399,7 @@ namespace StartupLoaderHelper
                                         // Next: to try appending "cui" to the value it gave
                                         // (on some machines, when the variable returns only the name, not the path)
                                         failed = false;
-                                        acadCUIpath = acadCUIpath + "cui";
+                                        acadCUIpath = acadCUIpath + ".cui";
                                         parameters[0] = acadCUIpath;
                                         try {
                                             objCS = ctor.Invoke(parameters);
@@ -530,7 +529,7 @@ namespace StartupLoaderHelper
                     // In this method only the "cui" suffix is tried after the raw value. There is
                     // no third attempt with "cuix" here. If both attempts throw, the method
                     // returns without touching anything.
-                    acadCUIpath = acadCUIpath + "cui";
+                    acadCUIpath = acadCUIpath + ".cui";
                     parameters[0] = acadCUIpath;
                     try {
                         objCS = ctor.Invoke(parameters);
