@@ -40,10 +40,13 @@ namespace CUIHandlers.Tests
 
 		private readonly string m_Folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
+		private readonly string m_QueueLog;
+
 		public JobTests()
 		{
 			Directory.CreateDirectory(m_Folder);
-			Environment.SetEnvironmentVariable("ACAD_QUEUE_LOG", Path.Combine(m_Folder, "queue.log"));
+			m_QueueLog = Path.Combine(m_Folder, "queue.log");
+			Environment.SetEnvironmentVariable("ACAD_QUEUE_LOG", m_QueueLog);
 			// The host gives the main file's path without its extension.
 			Application.SetSystemVariable("MENUNAME", Path.Combine(m_Folder, "acad"));
 			Application.SetSystemVariable("WSCURRENT", "Drafting");
@@ -73,8 +76,7 @@ namespace CUIHandlers.Tests
 
 		private string[] Queued()
 		{
-			string log = Path.Combine(m_Folder, "queue.log");
-			return File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+			return File.Exists(m_QueueLog) ? File.ReadAllLines(m_QueueLog) : new string[0];
 		}
 
 		private static string[] Tabs(XDocument main, string ribbonWorkspaceId)
@@ -158,7 +160,7 @@ namespace CUIHandlers.Tests
 			Assert.Equal(Reload.Concat(SwitchToDrafting), Queued());
 
 			// With nothing left to remove, the file is left alone and nothing is queued.
-			File.Delete(Path.Combine(m_Folder, "queue.log"));
+			File.Delete(m_QueueLog);
 			File.SetLastWriteTime(main, Unsaved);
 			handler.UnloadASRibbonsFromAcad2009();
 			Assert.Equal(Unsaved, File.GetLastWriteTime(main));
