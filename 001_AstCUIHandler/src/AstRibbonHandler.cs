@@ -231,6 +231,7 @@ namespace AstCUIHandler
 		{
 			MemoryStream memoryBitmap = new MemoryStream();
 			dImg.Save(memoryBitmap, ImageFormat.Bmp);
+			dImg.Dispose();
 
 			BitmapImage bitmapImage = new BitmapImage();
 			bitmapImage.BeginInit();
@@ -285,9 +286,10 @@ namespace AstCUIHandler
 				// Backslashes and quotes are escaped so the name stays a single LISP string
 				// literal; a null name becomes empty.
 				string escapedWorkspace = (currentWorkspace ?? String.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
-				// The expression is sent as UTF-16 bytes to the native queue call.
+				// The expression is sent as UTF-16 bytes, ended by a NUL character, to the native
+				// queue call.
 				UnicodeEncoding uc = new UnicodeEncoding();
-				ads_queueexpr(uc.GetBytes("(Command \"WSCURRENT\"  \"" + escapedWorkspace + "\")"));
+				ads_queueexpr(uc.GetBytes("(Command \"WSCURRENT\"  \"" + escapedWorkspace + "\")\0"));
 			}
 			catch (Exception)
 			{

@@ -152,18 +152,18 @@ namespace StartupLoaderHelper
                                     // setting is reverted at the end in reverse order, so the
                                     // removal and reordering of any pair changes what the user is
                                     // left with.
-                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"0\")"));
+                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"0\")\0"));
                                     // The section is saved before this unload and load pair is
                                     // queued, so the reload reads the file as just written. The
                                     // base name is escaped because it is embedded inside a quoted
                                     // AutoLISP string.
-                                    ads_queueexpr(enc.GetBytes("(Command \"_CUIUNLOAD\" \"" + EscapeLispString(acadCUIname) + "\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"_CUILOAD\" \"" + EscapeLispString(acadCUIname) + "\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"1\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")"));
-                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"_CUIUNLOAD\" \"" + EscapeLispString(acadCUIname) + "\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"_CUILOAD\" \"" + EscapeLispString(acadCUIname) + "\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"1\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)\0"));
                                 } //  if (null != CUIFileBaseNamePI)
                             } // if (null != csType)
                         } // if (null != acCuiAssembly)
@@ -313,18 +313,18 @@ namespace StartupLoaderHelper
                                                 // ONLY if the Workspace inside the .cui / .cuix file was valid, we are able to set it as current
                                                 // We use Command here because neither Application.DocumentManager.MdiActiveDocument nor Editor have it as a method / property
                                                 UnicodeEncoding enc = new UnicodeEncoding();
-                                                ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)"));
-                                                ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")"));
+                                                ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)\0"));
+                                                ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")\0"));
                                                 // The true result only means that the commands were
                                                 // queued. Whether WSCURRENT succeeds is known only
                                                 // after they run.
-                                                ads_queueexpr(enc.GetBytes("(Command \"WSCURRENT\" \"" + EscapeLispString(wkToBeCurrent) + "\")"));
+                                                ads_queueexpr(enc.GetBytes("(Command \"WSCURRENT\" \"" + EscapeLispString(wkToBeCurrent) + "\")\0"));
                                                 // LoadOsnapMenuItems is queued right after the
                                                 // workspace switch, inside the same echo-off,
                                                 // undo-off bracket.
-                                                ads_queueexpr(enc.GetBytes("(Command \"LoadOsnapMenuItems\")"));
-                                                ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")"));
-                                                ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)"));
+                                                ads_queueexpr(enc.GetBytes("(Command \"LoadOsnapMenuItems\")\0"));
+                                                ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")\0"));
+                                                ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)\0"));
 
                                                 changedWorkspace = true;
                                             }
@@ -726,14 +726,14 @@ namespace StartupLoaderHelper
                         string acadCUIname = (string)CUIFileBaseNamePI.GetValue(objCS, null);
 
                         UnicodeEncoding enc = new UnicodeEncoding();
-                        ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)"));
-                        ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")"));
-                        ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"0\")"));
-                        ads_queueexpr(enc.GetBytes("(Command \"_CUIUNLOAD\" \"" + EscapeLispString(acadCUIname) + "\")"));
-                        ads_queueexpr(enc.GetBytes("(Command \"_CUILOAD\" \"" + EscapeLispString(acadCUIname) + "\")"));
-                        ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"1\")"));
-                        ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")"));
-                        ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)"));
+                        ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)\0"));
+                        ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")\0"));
+                        ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"0\")\0"));
+                        ads_queueexpr(enc.GetBytes("(Command \"_CUIUNLOAD\" \"" + EscapeLispString(acadCUIname) + "\")\0"));
+                        ads_queueexpr(enc.GetBytes("(Command \"_CUILOAD\" \"" + EscapeLispString(acadCUIname) + "\")\0"));
+                        ads_queueexpr(enc.GetBytes("(Command \"FILEDIA\" \"1\")\0"));
+                        ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")\0"));
+                        ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)\0"));
                     } //  if (null != CUIFileBaseNamePI)
 
                     // Additionally to the CUIFileBaseName, because we're modifying the RibbonContent tabs, we have to restore the current workspace.
@@ -768,12 +768,12 @@ namespace StartupLoaderHelper
                                     // ONLY if the Workspace inside the .cui / .cuix file was valid, we are able to set it as current
                                     // We use Command here because neither Application.DocumentManager.MdiActiveDocument nor Editor have it as a method / property
                                     UnicodeEncoding enc = new UnicodeEncoding();
-                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"WSCURRENT\" \"" + EscapeLispString(originalWorkspaceName) + "\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"LoadOsnapMenuItems\")"));
-                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")"));
-                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)"));
+                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 0)\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_Control\" \"_None\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"WSCURRENT\" \"" + EscapeLispString(originalWorkspaceName) + "\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"LoadOsnapMenuItems\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(Command \"_UNDO\" \"_All\")\0"));
+                                    ads_queueexpr(enc.GetBytes("(setvar \"CMDECHO\" 1)\0"));
                                 }
                             } // if (null != WsCountPI)
                         } // if (null != CsWorkspacesPI)

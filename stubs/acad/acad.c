@@ -11,35 +11,13 @@
 #define RTNORM 5100
 
 /*
- * The expression comes as UTF-16 with no terminator: it ends at the parenthesis that closes the
- * first one, parentheses inside strings aside, or at a NUL.
+ * The expression comes as a UTF-16 string that ends at a NUL character.
  */
 int ads_queueexpr(const unsigned char *expr)
 {
 	size_t length = 0;
-	int depth = 0, inString = 0, escaped = 0;
-	for (;;)
-	{
-		unsigned int c = expr[length] | (expr[length + 1] << 8);
-		if (c == 0)
-			break;
+	while (expr[length] != 0 || expr[length + 1] != 0)
 		length += 2;
-		if (inString)
-		{
-			if (escaped)
-				escaped = 0;
-			else if (c == '\\')
-				escaped = 1;
-			else if (c == '"')
-				inString = 0;
-		}
-		else if (c == '"')
-			inString = 1;
-		else if (c == '(')
-			depth++;
-		else if (c == ')' && --depth == 0)
-			break;
-	}
 
 	size_t left = length * 2;
 	char *text = malloc(left + 1), *end = text;

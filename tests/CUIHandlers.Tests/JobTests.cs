@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -114,6 +115,13 @@ namespace CUIHandlers.Tests
 			new AcadMainCUIHandler().UpdateAcadCUI();
 
 			Assert.NotEqual(Unsaved, File.GetLastWriteTime(main));
+			Assert.Equal(Reload, Queued());
+
+			// As the first native call of a new host process, each expression still ends at its NUL.
+			File.Delete(m_QueueLog);
+			ProcessStartInfo host = new ProcessStartInfo("mono", "\"" + typeof(HostExample.Program).Assembly.Location + "\" \"" + Path.Combine(m_Folder, "acad") + "\" Drafting AcadMainCUIHandler UpdateAcadCUI");
+			host.UseShellExecute = false;
+			Process.Start(host).WaitForExit();
 			Assert.Equal(Reload, Queued());
 		}
 
