@@ -36,10 +36,10 @@ namespace AstCUIHandler
 			try 
 			{
 				// 1. use reflection to get the current menu file
-				Assembly objectOfTypeApplication = Assembly.Load("AcMgd");
-				if (objectOfTypeApplication != null)
+				Assembly acMgdAssembly = Assembly.Load("AcMgd");
+				if (acMgdAssembly != null)
 				{
-					Type typeOfApplication = objectOfTypeApplication.GetType("Autodesk.AutoCAD.ApplicationServices.Application");
+					Type typeOfApplication = acMgdAssembly.GetType("Autodesk.AutoCAD.ApplicationServices.Application");
 					if (typeOfApplication != null)
 					{
 						// MENUNAME holds the main menu path without an extension, so ".cui" and
@@ -51,10 +51,10 @@ namespace AstCUIHandler
 							null,
 							new string[] { "MENUNAME" }
 						);
-						Assembly objectOfTypeCustomizationSection = Assembly.Load("AcCui");
-						if (objectOfTypeCustomizationSection != null)
+						Assembly acCuiAssembly = Assembly.Load("AcCui");
+						if (acCuiAssembly != null)
 						{
-							Type typeOfCustomizationSection = objectOfTypeCustomizationSection.GetType("Autodesk.AutoCAD.Customization.CustomizationSection");
+							Type typeOfCustomizationSection = acCuiAssembly.GetType("Autodesk.AutoCAD.Customization.CustomizationSection");
 							if (typeOfCustomizationSection != null)
 							{
 								strNewMenuFileName += ".cui";
@@ -64,21 +64,21 @@ namespace AstCUIHandler
 								{
 									object[] fileNames = new object[] { strNewMenuFileName };
 									// first try to find .cui
-									bool foundExpectionOnLoadingCui = false;
+									bool foundExceptionOnLoadingCui = false;
 									try
 									{
 										mainCustomizationSection = customizationCtor.Invoke(fileNames);
 									}
 									catch (Exception)
 									{
-										foundExpectionOnLoadingCui = true;
+										foundExceptionOnLoadingCui = true;
 									}
-									if (foundExpectionOnLoadingCui)
+									if (foundExceptionOnLoadingCui)
 									{
 										// .cui could not be found, try .cuix instead
-										foundExpectionOnLoadingCui = false;
+										foundExceptionOnLoadingCui = false;
 										// Appending "x" turns the already suffixed ".cui" name
-										// into ".cuix"; this depends on line 54 running first.
+										// into ".cuix"; this depends on the ".cui" append above.
 										strNewMenuFileName += "x";
 										fileNames[0] = strNewMenuFileName;
 										try
@@ -87,11 +87,11 @@ namespace AstCUIHandler
 										}
 										catch (Exception)
 										{
-											foundExpectionOnLoadingCui = true;
+											foundExceptionOnLoadingCui = true;
 										}
 									}
 
-									if (foundExpectionOnLoadingCui || (mainCustomizationSection == null))
+									if (foundExceptionOnLoadingCui || (mainCustomizationSection == null))
 									{
 										// failure. do nothing.
 										return;
