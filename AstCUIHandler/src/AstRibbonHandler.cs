@@ -48,7 +48,7 @@ namespace AstCUIHandler
 	}
 
 	[Guid("F0945D63-751B-4566-8E4D-8E889C412490"), ComVisible(true)]
-		public class AstRibbonHandler : IAstRibbonHandler
+	public class AstRibbonHandler : IAstRibbonHandler
 	{
 		#region Native Methods and constants
 		const int LOAD_LIBRARY_AS_DATAFILE = 2;
@@ -269,9 +269,7 @@ namespace AstCUIHandler
 				}
 			}
 
-			BitmapSource transparentBitmap = BitmapSource.Create(sourceImage.PixelWidth, sourceImage.PixelHeight, sourceImage.DpiX, sourceImage.DpiY, PixelFormats.Bgra32, sourceImage.Palette, pixelByteArray, bytesInOneRow);
-
-			return transparentBitmap;
+			return BitmapSource.Create(sourceImage.PixelWidth, sourceImage.PixelHeight, sourceImage.DpiX, sourceImage.DpiY, PixelFormats.Bgra32, sourceImage.Palette, pixelByteArray, bytesInOneRow);
 		}
 
 		/// <summary>
