@@ -443,18 +443,18 @@ namespace StartupLoaderHelper
                                         // and an empty string is returned.
                                         CollectionBase acCuiWorkspaceCollection_CollBase = objCustomizationSectionWorkspaceCollection as CollectionBase;
                                         if (null != acCuiWorkspaceCollection_CollBase) {
-                                            foreach (object Ri in acCuiWorkspaceCollection_CollBase) {
-                                                Type acCuiRibbonType = acCuiAssembly.GetType("Autodesk.AutoCAD.Customization.Workspace");
-                                                if (null != acCuiRibbonType) {
-                                                    PropertyInfo NamePI = acCuiRibbonType.GetProperty("Name");
+                                            foreach (object objWorkspace in acCuiWorkspaceCollection_CollBase) {
+                                                Type acCuiWorkspaceType = acCuiAssembly.GetType("Autodesk.AutoCAD.Customization.Workspace");
+                                                if (null != acCuiWorkspaceType) {
+                                                    PropertyInfo NamePI = acCuiWorkspaceType.GetProperty("Name");
                                                     if (null != NamePI) {
-                                                        firstValidWorkspaceName = (string)NamePI.GetValue(Ri, null);
+                                                        firstValidWorkspaceName = (string)NamePI.GetValue(objWorkspace, null);
                                                         // Workspaces with an empty name are skipped and the
                                                         // search continues. If every name is empty, or the
                                                         // collection is empty, the result stays empty.
                                                         if (firstValidWorkspaceName != "") break;
                                                     }
-                                                } // if NULL != acCuiRibbonType
+                                                } // if NULL != acCuiWorkspaceType
                                             } // foreach Item in WorkspaceCollection
                                         } //    if (null != acCuiWorkspaceCollection_CollBase)
                                     } // if (null != WorkspacesPI)
@@ -607,10 +607,10 @@ namespace StartupLoaderHelper
                     PropertyInfo ItemPI = acCuiRibbonContentWorkspacesType.GetProperty("Item");
                     if (null == ItemPI) return;
 
-                    object[] parameters2 = new object[1] { i };
+                    object[] wsIndexParameters = new object[1] { i };
                     // Workspaces are read through the indexed Item property, so i must stay within
                     // 0 to rcsCount - 1.
-                    object objRibbonContentWorkspace = ItemPI.GetValue(objRibbonContentWorkspaces, parameters2);
+                    object objRibbonContentWorkspace = ItemPI.GetValue(objRibbonContentWorkspaces, wsIndexParameters);
 
                     if (null != objRibbonContentWorkspace) {
                         Type acCuiRibbonContentWorkspaceTabsType = acRibbonAssembly.GetType("Autodesk.AutoCAD.Ribbon.RibbonWorkspaceTabCollection");
@@ -634,11 +634,11 @@ namespace StartupLoaderHelper
                             if (null == acCuiRibbonContentWorkspaceTabType) return;
 
                             // Tabs whose TabSourceId points to one of the problematic sources are removed here
-                            PropertyInfo ItemPIt = acCuiRibbonContentWorkspaceTabsType.GetProperty("Item");
-                            if (null == ItemPIt) return;
+                            PropertyInfo TabItemPI = acCuiRibbonContentWorkspaceTabsType.GetProperty("Item");
+                            if (null == TabItemPI) return;
 
-                            object[] parameters3 = new object[1] { j };
-                            object objRibbonContentWorkspaceTab = ItemPIt.GetValue(objRibbonContentWorkspaceTabs, parameters3);
+                            object[] tabIndexParameters = new object[1] { j };
+                            object objRibbonContentWorkspaceTab = TabItemPI.GetValue(objRibbonContentWorkspaceTabs, tabIndexParameters);
 
                             if (null != objRibbonContentWorkspaceTab) {
                                 PropertyInfo TabSourceIdPI = acCuiRibbonContentWorkspaceTabType.GetProperty("TabSourceId");
@@ -653,11 +653,11 @@ namespace StartupLoaderHelper
                                     // three markers. The match is a case-sensitive substring test,
                                     // so ids that merely embed a marker are removed too.
                                     if (stringTabSourceId.Contains("ASTADVANCEMODEL") || stringTabSourceId.Contains("ASTADVANCEDOCUMENTS") || stringTabSourceId.Contains("ASTADVANCEMENU")) {
-                                        object[] parameters4 = new object[1] { objTabSourceId };
+                                        object[] removeParameters = new object[1] { objTabSourceId };
                                         // Remove is given the tab's source id, not its index. The
                                         // j adjustment below assumes that exactly one entry at
                                         // position j has gone.
-                                        acCuiRibbonContentWorkspaceTabsType.InvokeMember("Remove", BindingFlags.InvokeMethod, null, objRibbonContentWorkspaceTabs, parameters4);
+                                        acCuiRibbonContentWorkspaceTabsType.InvokeMember("Remove", BindingFlags.InvokeMethod, null, objRibbonContentWorkspaceTabs, removeParameters);
 
                                         removedATab = true;
 
@@ -679,22 +679,22 @@ namespace StartupLoaderHelper
                             // together with its Title and Id. This is how the change reaches the
                             // customization section. The in-memory tab edits alone are not written
                             // out by the Save further down.
-                            string objSavedCS_AcCui_Content = (string)acCuiRibbonContentWorkspaceType.InvokeMember("Save", BindingFlags.InvokeMethod, null, objRibbonContentWorkspace, null); // Non-parameterized = null
+                            string savedWorkspaceContent = (string)acCuiRibbonContentWorkspaceType.InvokeMember("Save", BindingFlags.InvokeMethod, null, objRibbonContentWorkspace, null); // Non-parameterized = null
 
-                            PropertyInfo TI1 = acCuiRibbonContentWorkspaceType.GetProperty("Title");
-                            if (null == TI1) return;
+                            PropertyInfo TitlePI = acCuiRibbonContentWorkspaceType.GetProperty("Title");
+                            if (null == TitlePI) return;
 
-                            string tabTitle2Del = (string)TI1.GetValue(objRibbonContentWorkspace, null);
+                            string wsTitleToBeUpdated = (string)TitlePI.GetValue(objRibbonContentWorkspace, null);
 
-                            PropertyInfo OI1 = acCuiRibbonContentWorkspaceType.GetProperty("Id");
-                            if (null == OI1) return;
+                            PropertyInfo IdPI = acCuiRibbonContentWorkspaceType.GetProperty("Id");
+                            if (null == IdPI) return;
 
-                            string wsNameOrIdToBeUpdated = (string)OI1.GetValue(objRibbonContentWorkspace, null);
+                            string wsNameOrIdToBeUpdated = (string)IdPI.GetValue(objRibbonContentWorkspace, null);
 
-                            object[] parameters4 = new object[3] { tabTitle2Del, wsNameOrIdToBeUpdated, objSavedCS_AcCui_Content };
-                            // The string result of UpdateWSRibbon is not used. Only the fact that
-                            // the call did not throw matters here.
-                            string strUpdateWSRib = (string)csType.InvokeMember("UpdateWSRibbon", BindingFlags.InvokeMethod, null, objCS, parameters4);
+                            object[] updateParameters = new object[3] { wsTitleToBeUpdated, wsNameOrIdToBeUpdated, savedWorkspaceContent };
+                            // The result of UpdateWSRibbon is not used. Only the fact that the
+                            // call did not throw matters here.
+                            csType.InvokeMember("UpdateWSRibbon", BindingFlags.InvokeMethod, null, objCS, updateParameters);
 
                             ribbonsRemoved = true;
 
